@@ -151,7 +151,7 @@ namespace AldeVia.Xml
 				element.InnerText = (string) obj;
 			}
 			// 基本型(stringを抜きにして)
-			else if (type.IsPrimitive || type.IsEnum || obj is DateTime || obj is Color)
+			else if (type.IsPrimitive || type.IsEnum || obj is decimal || obj is DateTime || obj is Color)
 			{
 				element.InnerText = obj.ToString();
 			}
