@@ -1,7 +1,9 @@
 using System;
 using System.Collections;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Runtime.Serialization.Formatters.Binary;
 
 using System.Xml;
@@ -135,7 +137,8 @@ namespace AldeVia.Xml
             }
 
 			Type type = obj.GetType();
-            if (type.FullName.StartsWith("System."))
+            // コアライブラリ以外の System 型はアセンブリ名がないと Type.GetType で読み戻せない
+            if (type.FullName.StartsWith("System.") && (type.Assembly == typeof(object).Assembly || obj is Color))
             {
                 element.SetAttribute("type", type.FullName);
             }
@@ -153,7 +156,7 @@ namespace AldeVia.Xml
 			// 基本型(stringを抜きにして)
 			else if (type.IsPrimitive || type.IsEnum || obj is decimal || obj is DateTime || obj is Color)
 			{
-				element.InnerText = obj.ToString();
+				element.InnerText = obj is DateTime ? ((DateTime) obj).ToString("o") : obj.ToString();
 			}
 			// Exception型
 			else if (obj is Exception)
@@ -295,7 +298,8 @@ namespace AldeVia.Xml
         /// <returns></returns>
 		private object Xml2Object(XmlElement element)
 		{
-            if (element.InnerText=="NULL")
+            // null は型属性なしで書かれる
+            if (element.InnerText=="NULL" && !element.HasAttribute("type"))
             {
                 return null;
             }
@@ -333,10 +337,16 @@ namespace AldeVia.Xml
                 case "System.UInt64":
                     return ulong.Parse(element.InnerText);
                 case "System.DateTime":
-                    return DateTime.Parse(element.InnerText);
+                    return DateTime.Parse(element.InnerText, null, DateTimeStyles.RoundtripKind);
                 case "System.Drawing.Color":
                     string colStr = element.InnerText;
                     //Color [A=0, R=0, G=0, B=0]
+                    if (!colStr.Contains("A="))
+                    {
+                        // Color [Red] や Color [Empty] のような名前の形式
+                        string name = colStr.Substring(7, colStr.Length - 8);
+                        return name == "Empty" ? Color.Empty : Color.FromName(name);
+                    }
 
 
                     int startIndex = 9;
@@ -357,7 +367,7 @@ namespace AldeVia.Xml
 
                     return Color.FromArgb(A, R, G, B);
             }
-            if (type.Contains("[]") || type.Contains("[,"))
+            if (Type.GetType(type)?.IsArray == true)
             {
                 string[] dims = element.GetAttribute("dimensions").Split(',');
                 object[] parameters = new object[dims.Length];
@@ -412,7 +422,12 @@ namespace AldeVia.Xml
             }
             catch (Exception)
             {
-                throw new NotSupportedException("One or more types in the xml document are not supported.");
+                // 引数なしのコンストラクタがないシリアライズ可能な型は、型の判定用に未初期化で作る
+                if (t == null || !t.IsSerializable)
+                {
+                    throw new NotSupportedException("One or more types in the xml document are not supported.");
+                }
+                obj = RuntimeHelpers.GetUninitializedObject(t);
             }
 
             // Enum型
@@ -454,6 +469,22 @@ namespace AldeVia.Xml
                         object val = Xml2Object((XmlElement) itemElement.SelectSingleNode("value"));
                         dic.Add(key, val);
                     }
+                }
+                // ICollection型 (Queue, Stack など IList 以外)
+                else if (obj is ICollection)
+                {
+                    XmlNodeList itemNodes = element.SelectNodes("item");
+                    Array items = Array.CreateInstance(t.IsGenericType ? t.GetGenericArguments()[0] : typeof(object), itemNodes.Count);
+                    for (int i = 0; i < itemNodes.Count; i++)
+                    {
+                        items.SetValue(Xml2Object((XmlElement)itemNodes[i]), i);
+                    }
+                    // Stack は上から書かれるので下から積み直す
+                    if (t.GetMethod("Push") != null)
+                    {
+                        Array.Reverse(items);
+                    }
+                    obj = Activator.CreateInstance(t, items);
                 }
                 else
                 {

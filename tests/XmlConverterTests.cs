@@ -30,7 +30,12 @@ namespace AldeVia.Xml.Tests
             Assert.Equal(DayOfWeek.Friday, RoundTrip(DayOfWeek.Friday));
             DateTime date = new DateTime(2026, 12, 13, 10, 20, 30);
             Assert.Equal(date, RoundTrip(date));
+            DateTime precise = new DateTime(2026, 12, 13, 10, 20, 30, 456, DateTimeKind.Utc);
+            Assert.Equal(DateTimeKind.Utc, Assert.IsType<DateTime>(RoundTrip(precise)).Kind);
+            Assert.Equal(precise, RoundTrip(precise));
             Assert.Equal(Color.FromArgb(10, 20, 30, 40), RoundTrip(Color.FromArgb(10, 20, 30, 40)));
+            Assert.Equal(Color.Red, RoundTrip(Color.Red));
+            Assert.Equal(Color.Empty, RoundTrip(Color.Empty));
         }
 
         [Fact]
@@ -49,6 +54,13 @@ namespace AldeVia.Xml.Tests
             Assert.Equal(matrix, RoundTrip(matrix));
             int[,,] cube = { { { 1, 2 }, { 3, 4 } }, { { 5, 6 }, { 7, 8 } } };
             Assert.Equal(cube, RoundTrip(cube));
+
+            Color[] colors = { Color.FromArgb(1, 2, 3, 4) };
+            Assert.Equal(colors, RoundTrip(colors));
+            List<int[]> arrays = (List<int[]>)RoundTrip(new List<int[]> { new[] { 5, 6 } });
+            Assert.Equal(new[] { 5, 6 }, Assert.Single(arrays));
+            Assert.Equal(new[] { 1, 2 }, (Queue<int>)RoundTrip(new Queue<int>(new[] { 1, 2 })));
+            Assert.Equal(new[] { "b", "a" }, (Stack<string>)RoundTrip(new Stack<string>(new[] { "a", "b" })));
         }
 
         public class Point : IXmlSerializable
@@ -84,6 +96,17 @@ namespace AldeVia.Xml.Tests
             public int Age;
         }
 
+        [Serializable]
+        public class Named
+        {
+            public string Name;
+
+            public Named(string name)
+            {
+                Name = name;
+            }
+        }
+
         [Fact]
         public void SerializableRoundTripsThroughBase64()
         {
@@ -93,6 +116,8 @@ namespace AldeVia.Xml.Tests
             Person person = (Person)_converter.Xml2Object(doc);
             Assert.Equal("Hanako", person.Name);
             Assert.Equal(30, person.Age);
+
+            Assert.Equal("Taro", ((Named)RoundTrip(new Named("Taro"))).Name);
         }
 
         [Fact]
