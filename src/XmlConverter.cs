@@ -367,7 +367,8 @@ namespace AldeVia.Xml
 
                     return Color.FromArgb(A, R, G, B);
             }
-            if (Type.GetType(type)?.IsArray == true)
+            Type t = Type.GetType(type);
+            if (t?.IsArray == true)
             {
                 string[] dims = element.GetAttribute("dimensions").Split(',');
                 object[] parameters = new object[dims.Length];
@@ -376,7 +377,7 @@ namespace AldeVia.Xml
                     parameters[i] = int.Parse(dims[i]);
                 }
 
-                Array array = (Array)Activator.CreateInstance(Type.GetType(type), parameters);
+                Array array = (Array)Activator.CreateInstance(t, parameters);
                 XmlNodeList itemNodes = element.SelectNodes("item");
 
                 if (array.Rank == 1)
@@ -413,8 +414,6 @@ namespace AldeVia.Xml
 
 
             // 上記以外
-            Type t = Type.GetType(type);
-
             object obj = null;
             try
             {

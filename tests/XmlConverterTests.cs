@@ -31,8 +31,9 @@ namespace AldeVia.Xml.Tests
             DateTime date = new DateTime(2026, 12, 13, 10, 20, 30);
             Assert.Equal(date, RoundTrip(date));
             DateTime precise = new DateTime(2026, 12, 13, 10, 20, 30, 456, DateTimeKind.Utc);
-            Assert.Equal(DateTimeKind.Utc, Assert.IsType<DateTime>(RoundTrip(precise)).Kind);
-            Assert.Equal(precise, RoundTrip(precise));
+            DateTime preciseBack = Assert.IsType<DateTime>(RoundTrip(precise));
+            Assert.Equal(precise, preciseBack);
+            Assert.Equal(DateTimeKind.Utc, preciseBack.Kind);
             Assert.Equal(Color.FromArgb(10, 20, 30, 40), RoundTrip(Color.FromArgb(10, 20, 30, 40)));
             Assert.Equal(Color.Red, RoundTrip(Color.Red));
             Assert.Equal(Color.Empty, RoundTrip(Color.Empty));
