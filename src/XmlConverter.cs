@@ -78,7 +78,7 @@ namespace AldeVia.Xml
             }
             set
             {
-                ParameterValidator.ValidateRange("MaxListCount", value, 0, 0x7FFFFFFF, true, true);
+                ParameterValidator.ValidateRange("MaxListCount", value, 0, int.MaxValue, true, true);
                 _maxListCount = value;
             }
         }
