@@ -389,22 +389,22 @@ namespace AldeVia.Xml
                 }
                 else
                 {
-                    int[] ar = new int[parameters.Length];
-                    for (int i = 0; i < ar.Length; i++)
-                        ar[i] = 0;
+                    int[] indices = new int[parameters.Length];
+                    for (int i = 0; i < indices.Length; i++)
+                        indices[i] = 0;
 
                     for (int i = 0; i < itemNodes.Count; i++)
                     {
-                        array.SetValue(Xml2Object((XmlElement)itemNodes[i]), ar);
+                        array.SetValue(Xml2Object((XmlElement)itemNodes[i]), indices);
 
                         // 配列用インデックス作成
-                        ar[ar.Length - 1]++;
-                        for (int j = ar.Length - 1; j > 0; j--)
+                        indices[indices.Length - 1]++;
+                        for (int j = indices.Length - 1; j > 0; j--)
                         {
-                            if (ar[j] == (int)parameters[j])
+                            if (indices[j] == (int)parameters[j])
                             {
-                                ar[j] = 0;
-                                ar[j - 1]++;
+                                indices[j] = 0;
+                                indices[j - 1]++;
                             }
                         }
                     }
@@ -507,12 +507,12 @@ namespace AldeVia.Xml
                         }
 
                         MemoryStream stream = new MemoryStream();
-                        byte[] f64 = new byte[1024];
-                        int readc;
+                        byte[] buffer = new byte[1024];
+                        int readCount;
                         do
                         {
-                            readc = reader.ReadBase64(f64, 0, 1024);
-                            stream.Write(f64, 0, readc);
+                            readCount = reader.ReadBase64(buffer, 0, buffer.Length);
+                            stream.Write(buffer, 0, readCount);
                         } while (reader.Name=="Base64");
 
                         stream.Seek(0, SeekOrigin.Begin);
