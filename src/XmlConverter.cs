@@ -219,9 +219,9 @@ namespace AldeVia.Xml
 
                     element.SetAttribute("dimensions", str);
 
-                    if (((ICollection)obj).Count <= MaxListCount)
+                    if (array.Length <= MaxListCount)
                     {
-                        foreach (object val in ((Array)obj))
+                        foreach (object val in array)
                         {
                             XmlElement valElement = element.OwnerDocument.CreateElement("item");
                             Object2Xml(val, valElement);
@@ -230,7 +230,7 @@ namespace AldeVia.Xml
                     }
                     else
                     {
-                        element.InnerText = obj.GetType().ToString() + " (count=" + ((Array)obj).Length + ")";
+                        element.InnerText = obj.GetType().ToString() + " (count=" + array.Length + ")";
                     }
                 }
                 // ICollection型
@@ -437,8 +437,7 @@ namespace AldeVia.Xml
             // Exception型
             else if (obj is Exception || obj is SerializableException)
             {
-                SerializableException ex = new SerializableException(type, element.InnerText);
-                obj = ex;
+                obj = new SerializableException(type, element.InnerText);
             }
             // IXmlSerializable型
             else if (obj is IXmlSerializable)
